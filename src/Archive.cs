@@ -599,10 +599,10 @@ namespace SystemUI_Editor
 				OnProgress((float)index/Items.Length);
 				if (askExtractMode == AskMode.kExtract)
 				{
-					// Only the entry numbered fileNum is written, and only if it lands inside
-					// OutputPath. Its folders are dropped, so "a\b\c.txt" is written as OutputPath
-					// + "c.txt".
-					if((int)index==fileNum && IsWithin(OutputPath, OutputPath+GetFilename(Items[index].Filename)))
+					// The entry numbered fileNum is written, or each entry asked for when fileNum is
+					// -1, and only if it lands inside OutputPath. Its folders are dropped, so
+					// "a\b\c.txt" is written as OutputPath + "c.txt".
+					if(((int)index==fileNum || fileNum==-1) && IsWithin(OutputPath, OutputPath+GetFilename(Items[index].Filename)))
 					{
 						string FileName = OutputPath+GetFilename(Items[index].Filename);
 						string dirname = Path.GetDirectoryName(FileName);

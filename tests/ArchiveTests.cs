@@ -126,6 +126,18 @@ namespace SystemUI_Editor.Tests
 		}
 
 		[Fact]
+		public void ExtractWritesTheFolderFiles()
+		{
+			string output = NewFolder();
+			Archive archive = new Archive(Data("sample.7z"));
+			archive.Extract("docs", output);
+			archive.Close();
+			string[] files = Directory.GetFiles(output, "*", SearchOption.AllDirectories).OrderBy(f => f).ToArray();
+			Assert.Equal(new[] { "a.txt", "b.txt" }, files.Select(f => Path.GetFileName(f)));
+			Assert.Equal(new[] { "alpha", "beta" }, files.Select(f => File.ReadAllText(f)));
+		}
+
+		[Fact]
 		public void GetExtensionAndGetFilename()
 		{
 			Archive archive = new Archive(Data("sample.zip"));
