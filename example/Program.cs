@@ -23,7 +23,9 @@ namespace Example
 			{
 				// Archive takes the output folder with its trailing separator.
 				string output = args[2].TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-				Console.WriteLine("extracted: " + archive.ExtractOnly(args[1], output));
+				// ExtractOnly gives the folder itself when no entry has that name.
+				string path = archive.ExtractOnly(args[1], output);
+				Console.WriteLine(path == output ? "no entry " + args[1] : "extracted: " + path);
 			}
 			archive.Close();
 			return 0;

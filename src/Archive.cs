@@ -27,7 +27,7 @@ namespace SystemUI_Editor
 		public Archive(string Filename)
 		{
 			//locations
-			fileStream = new FileStream(Filename, FileMode.Open);
+			fileStream = new FileStream(Filename, FileMode.Open, FileAccess.Read);
 
 			//probe
 			Format = new SevenZipFormat(
@@ -88,6 +88,11 @@ namespace SystemUI_Editor
 			catch(StackOverflowException)
 			{
 			}
+			catch
+			{
+				fileStream.Close();
+				throw;
+			}
 		}
 		public static void Compress(string[] Files,string Output,string RootPath)
 		{
@@ -105,12 +110,17 @@ namespace SystemUI_Editor
 			arc = Format.CreateOutArchive(SevenZipFormat.GetClassIdFromKnownFormat(KnownSevenZipFormat.Zip));
 
 			ArchiveUpdateCallback callback = new ArchiveUpdateCallback(Files, RootPath);
-			arc.UpdateItems(wrapper, Files.Length, callback);
-
-			wrapper.Dispose();
-			Format.Dispose();
-			outStream.Close();
-			outStream.Dispose();
+			try
+			{
+				arc.UpdateItems(wrapper, Files.Length, callback);
+			}
+			finally
+			{
+				wrapper.Dispose();
+				Format.Dispose();
+				outStream.Close();
+				outStream.Dispose();
+			}
 		}
 		public void Close()
 		{
@@ -203,7 +213,8 @@ namespace SystemUI_Editor
 		}
 		public string ExtractOnly(string Filename,string OutputPath)
 		{
-			uint FoundIndex = 0;
+			// Items.Length stands for no match, so nothing is extracted and OutputPath is returned.
+			uint FoundIndex = (uint)Items.Length;
 			for(uint i =0;i<Items.Length;i++)
 			{
 				if(Items[i].Filename.Length == Filename.Length )
@@ -224,9 +235,9 @@ namespace SystemUI_Editor
 			// The extract callbacks raise OnProgress unconditionally, so a handler is attached
 			// even though it does nothing.
 			callback.OnProgress += new ArchiveExtractCallback.ProgressEvent(cb_OnProgress);
-			arc.Extract(new uint[1] { FoundIndex }, 1, 0, callback);
-			if(Items.Length > 0)
+			if(FoundIndex < Items.Length)
 			{
+				arc.Extract(new uint[1] { FoundIndex }, 1, 0, callback);
 				// The returned path has the entry's folders removed, matching how
 				// ArchiveExtractCallback writes it.
 				return OutputPath+GetFilename(Items[FoundIndex].Filename);
@@ -532,7 +543,7 @@ namespace SystemUI_Editor
 					Stream.BaseStream.Close();
 					Stream.BaseStream.Dispose();
 					Stream.Dispose();
-					Stream.BaseStream.Position = 0;
+					Stream = null;
 				}
 			}
 
@@ -553,7 +564,8 @@ namespace SystemUI_Editor
 
 			public void SetOperationResult(OperationResult resultEOperationResult)
 			{
-				Stream.Dispose();
+				if (Stream != null)
+					Stream.Dispose();
 				Console.WriteLine(resultEOperationResult);
 			}
 		}

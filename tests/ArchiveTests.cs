@@ -64,9 +64,23 @@ namespace SystemUI_Editor.Tests
 		[Fact]
 		public void ExtractFirstBlockReadsFirstEntryWithExtension()
 		{
-			byte[] block = new Archive(Data("sample.7z")).ExtractFirstBlock("TXT");
+			// The engine's progress report after the block is read must not end the extraction
+			// before its result, which the callback writes out.
+			TextWriter stdout = Console.Out;
+			StringWriter log = new StringWriter();
+			Console.SetOut(log);
+			byte[] block;
+			try
+			{
+				block = new Archive(Data("sample.7z")).ExtractFirstBlock("TXT");
+			}
+			finally
+			{
+				Console.SetOut(stdout);
+			}
 			Assert.Equal(4096, block.Length);
 			Assert.Equal("alpha", Text(block));
+			Assert.Equal("kOK", log.ToString().Trim());
 		}
 
 		[Fact]
@@ -90,9 +104,13 @@ namespace SystemUI_Editor.Tests
 			string output = NewFolder();
 			Archive archive = new Archive(Data("sample.zip"));
 			string path = archive.ExtractOnly("DOCS" + Sep + "B.TXT", output);
+			// A name that no entry has writes nothing and gives OutputPath.
+			string missing = NewFolder();
+			Assert.Equal(missing, archive.ExtractOnly("missing.txt", missing));
 			archive.Close();
 			Assert.Equal(output + "docs" + Sep + "b.txt", path);
 			Assert.Equal("beta", File.ReadAllText(path));
+			Assert.Empty(Directory.GetFiles(missing));
 		}
 
 		[Fact]
