@@ -394,9 +394,8 @@ namespace SystemUI_Editor
 						Marshal.GetNativeVariantForObject((ulong)file.Length, value);
 						break;
 					default:
-						// A type tag of 0 is VT_EMPTY, which tells the engine this property is not
-						// supplied.
-						Marshal.WriteInt16(value, 0);
+						// VT_EMPTY tells the engine this property is not supplied.
+						Marshal.WriteInt16(value, (short)VarEnum.VT_EMPTY);
 						break;
 				}
 			}
