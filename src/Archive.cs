@@ -205,8 +205,7 @@ namespace SystemUI_Editor
 			{
 				if(Filename[(int)i]=='\\')
 				{
-					string rtf = Filename.Substring((int)i+1,(int)(Filename.Length-i-1));
-					return rtf;
+					return Filename.Substring((int)i+1,(int)(Filename.Length-i-1));
 				}
 			}
 			return Filename;
@@ -225,11 +224,6 @@ namespace SystemUI_Editor
 						break;
 					}
 				}
-			}
-			uint[] All_indicies = new uint[Items.Length];
-			for(int i =0;i<Items.Length;i++)
-			{
-				All_indicies[i] = (uint)i;
 			}
 			ArchiveExtractCallback callback = new ArchiveExtractCallback("" ,(int)FoundIndex,OutputPath,Items);
 			// The extract callbacks raise OnProgress unconditionally, so a handler is attached
@@ -304,8 +298,7 @@ namespace SystemUI_Editor
 			{
 				Files[i] = Extractions[i];
 			}
-			UInt32 FileNum = (UInt32)Files.Length;
-			arc.Extract(Files, FileNum, 0, callback);
+			arc.Extract(Files, (uint)Files.Length, 0, callback);
 		}
 		private void cb_OnProgress(float Progress)
 		{
@@ -443,7 +436,7 @@ namespace SystemUI_Editor
 			{
 				// A zero total gives a non-finite float rather than an exception. OnProgress must
 				// have a subscriber, or raising it fails.
-				OnProgress((float)((float)completeValue/(float)total));
+				OnProgress((float)completeValue/total);
 			}
 
 			public int GetStream(uint index, out ISequentialOutStream outStream, AskMode askExtractMode)
@@ -598,8 +591,7 @@ namespace SystemUI_Editor
 				{
 					if(Filename[(int)i]=='\\')
 					{
-						string rtf = Filename.Substring((int)i+1,(int)(Filename.Length-i-1));
-						return rtf;
+						return Filename.Substring((int)i+1,(int)(Filename.Length-i-1));
 					}
 				}
 				return Filename;
