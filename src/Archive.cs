@@ -77,12 +77,12 @@ namespace SystemUI_Editor
 				string sourcefilename = (string)source.GetObject();
 
 				//Get if folder
-				PropVariant source2 = new PropVariant();
-				arc.GetProperty(i, ItemPropId.kpidIsFolder, ref source2);
+				PropVariant isFolder = new PropVariant();
+				arc.GetProperty(i, ItemPropId.kpidIsFolder, ref isFolder);
 
 				//set
 				Items[i].Filename = sourcefilename;
-				Items[i].IsFolder = (bool)source2.GetObject();
+				Items[i].IsFolder = (bool)isFolder.GetObject();
 			}
 			}
 			catch(StackOverflowException)
